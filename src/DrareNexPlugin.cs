@@ -6,7 +6,6 @@ using System.Threading;
 using System.Windows.Media;
 using GameReaderCommon;
 using SimHub.Plugins;
-using SimHub.Plugins.Styles;
 using Newtonsoft.Json;
 
 namespace DrareNex.SimHubPlugin

@@ -14,6 +14,7 @@ namespace DrareNex.SimHubPlugin
     public interface IFeatureGate
     {
         /// <summary>
+        /// True if the feature is enabled (after license check).
         /// Feature names are plain strings, so a misspelt name is not caught when the code
         /// compiles.
         /// </summary>
@@ -21,6 +22,9 @@ namespace DrareNex.SimHubPlugin
         LicenseStatus Status { get; }
         string StatusMessage { get; }
         bool IsDemo { get; }
-        int DemoMinutesRemaining { get; }
+        /// <summary>
+        /// Stays -1 whenever the status is Valid or OfflineGracePeriod.
+        /// </summary>
+        int DemoMinutesRemaining { get; } // -1 if not in demo
     }
 }

@@ -8,21 +8,6 @@ using Newtonsoft.Json.Linq;
 
 namespace DrareNex.SimHubPlugin
 {
-    public enum LicenseStatus { NotChecked, Valid, Invalid, OfflineGracePeriod }
-
-    public interface IFeatureGate
-    {
-        /// <summary>True if the feature is enabled (after license check).</summary>
-        bool IsEnabled(string feature);
-        LicenseStatus Status { get; }
-        string StatusMessage { get; }
-        bool IsDemo { get; }
-        /// <summary>
-        /// Stays -1 whenever the status is Valid or OfflineGracePeriod.
-        /// </summary>
-        int DemoMinutesRemaining { get; } // -1 if not in demo
-    }
-
     /// <summary>
     /// Validates against the License Manager for WooCommerce (LMFWC) REST API.
     /// 10-minute demo session if not activated. Validates on startup when a key is stored.
