@@ -18,7 +18,7 @@ namespace DrareNex.SimHubPlugin
         private readonly DrareNexSettings _settings;
         private readonly Action _saveCallback;
 
-        private const string ApiBase = "https://licensing.example/wp-json/lmfwc/v2/";
+        private static string ApiBase => Environment.GetEnvironmentVariable("DRARENEX_LICENSE_API") ?? "https://licensing.example/wp-json/lmfwc/v2/";
         private const string ConsumerKey = "YOUR_CONSUMER_KEY";
         private const string ConsumerSecret = "YOUR_CONSUMER_SECRET";
 

@@ -19,6 +19,15 @@ namespace DrareNex.SimHubPlugin.Tests
         public static readonly string SettingsFile =
             Path.Combine(Environment.CurrentDirectory, "PluginsData", "Common", "DrareNexPlugin.Settings.json");
 
+        /// <summary>The licence server's stand-in, where the licence check of every test goes.</summary>
+        public static readonly LicenseServerStub LicenseServer;
+
+        static PluginHost()
+        {
+            LicenseServer = new LicenseServerStub();
+            Environment.SetEnvironmentVariable("DRARENEX_LICENSE_API", LicenseServer.BaseAddress);
+        }
+
         public PluginManager Manager { get; } = new PluginManager();
         public DrareNexPlugin Plugin { get; } = new DrareNexPlugin();
         public UdpClient Receiver { get; }

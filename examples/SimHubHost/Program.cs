@@ -1,6 +1,7 @@
 // Does SimHub's part, where SimHub (the host program) can't run: starts the plug-in, hands it the
 // telemetry frames of a CSV file at about 60 a second, fires the actions that the file names, and
-// prints the plug-in's properties at the end.
+// prints the plug-in's properties at the end. It starts the licence server's stand-in unless
+// DRARENEX_LICENSE_API names a server.
 using System;
 using System.Globalization;
 using System.IO;
@@ -24,6 +25,15 @@ namespace DrareNex.SimHubPlugin
             {
                 Console.Error.WriteLine("usage: SimHubHost <frames.csv>");
                 return 2;
+            }
+
+            // The licence server can't be reached from here: its stand-in refuses any key stored in
+            // the settings, so the plug-in runs its demo.
+            LicenseServerStub licenseServer = null;
+            if (Environment.GetEnvironmentVariable("DRARENEX_LICENSE_API") == null)
+            {
+                licenseServer = new LicenseServerStub();
+                Environment.SetEnvironmentVariable("DRARENEX_LICENSE_API", licenseServer.BaseAddress);
             }
 
             var manager = new PluginManager();
@@ -62,6 +72,7 @@ namespace DrareNex.SimHubPlugin
             foreach (var name in manager.PropertyNames)
                 Console.WriteLine(name + " = " + Convert.ToString(manager.GetPropertyValue(name), CultureInfo.InvariantCulture));
             plugin.End(manager);
+            licenseServer?.Dispose();
             return 0;
         }
     }
