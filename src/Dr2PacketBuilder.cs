@@ -9,7 +9,7 @@ namespace DrareNex.F123
     public static class Dr2PacketBuilder
     {
         /// <summary>Number of float slots in the packet.</summary>
-        public const int SlotCount = 66;
+        private const int SlotCount = 66;
 
         /// <summary>
         /// Slots: 0-3 times and distances, 4-6 position, 7 speed, 8-10 velocity, 11-13 left
