@@ -29,6 +29,7 @@ namespace DrareNex.SimHubPlugin
 		private UdpClient _udp;
 		private IPEndPoint _endpoint;
 		private readonly object _udpLock = new object();
+		private readonly object _settingsLock = new object();
 		private volatile bool _disposed;
 
 		// Watchdog: fires every 250 ms; if no DataUpdate has run in 500 ms
@@ -263,7 +264,7 @@ namespace DrareNex.SimHubPlugin
 				}
 				// Hooked before the profile is stored, so later edits to it set off the autosave.
 				p.PropertyChanged += OnProfileChanged;
-				Settings.Profiles[key] = p;
+				lock (_settingsLock) Settings.Profiles[key] = p;
 			}
 			return p;
 		}
@@ -344,15 +345,22 @@ namespace DrareNex.SimHubPlugin
 				if (sinceDirty >= AutoSaveDebounceSeconds)
 				{
 					// Cleared before the save is queued, so a change made during the save marks
-					// the settings dirty again and gets its own save.
+					// the settings dirty again and gets its own save; a failed save marks them
+					// dirty again too, and is retried a second later.
 					_settingsDirty = false;
 					// The same settings object as the live one, not a copy; the save serialises
 					// whatever it holds when the worker runs.
 					var snapshot = Settings;
 					System.Threading.ThreadPool.QueueUserWorkItem(_ =>
 					{
-						try { this.SaveCommonSettings("Settings", snapshot); }
-						catch (Exception ex) { LogErrorRateLimited("autosave failed: " + ex.Message); }
+						// Under the settings lock, so a profile added for a new game waits for the save.
+						try { lock (_settingsLock) this.SaveCommonSettings("Settings", snapshot); }
+						catch (Exception ex)
+						{
+							_lastDirtyAt = DateTime.UtcNow;
+							_settingsDirty = true;
+							LogErrorRateLimited("autosave failed: " + ex.Message);
+						}
 					});
 				}
 			}
@@ -526,7 +534,7 @@ namespace DrareNex.SimHubPlugin
 			foreach (var p in Settings.Profiles.Values)
 				p.PropertyChanged -= OnProfileChanged;
 			try { this.SaveCommonSettings("Settings", Settings); }
-			catch { }
+			catch (Exception ex) { SimHub.Logging.Current.Error("DrareNex: final settings save failed: " + ex.Message); }
 			// Closed under the send lock so it cannot run in the middle of a watchdog send.
 			lock (_udpLock)
 			{
@@ -537,9 +545,8 @@ namespace DrareNex.SimHubPlugin
 
 		public void SaveSettings()
 		{
-			try { this.SaveCommonSettings("Settings", Settings); }
+			try { lock (_settingsLock) this.SaveCommonSettings("Settings", Settings); _settingsDirty = false; }
 			catch (Exception ex) { LogErrorRateLimited("manual save failed: " + ex.Message); }
-			_settingsDirty = false;
 		}
 	}
 }

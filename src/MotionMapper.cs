@@ -15,6 +15,7 @@ namespace DrareNex.SimHubPlugin
 
         private double _carVelLat;
         private double _carVelVert;
+        private double _vibrationPhase;
         private DateTime _lastTime;
 
         // Sanity guard: skip integration steps that are too large (game pause or frame stall).
@@ -27,6 +28,7 @@ namespace DrareNex.SimHubPlugin
         {
             _carVelLat = 0.0;
             _carVelVert = 0.0;
+            _vibrationPhase = 0.0;
             _lastTime = DateTime.MinValue;
         }
 
@@ -111,9 +113,10 @@ namespace DrareNex.SimHubPlugin
             // Three sines 120 degrees apart, one per axis; at 6000 rpm, 6000/200 = 30 Hz.
             if (profile.RpmSimulateVibration && rpm > 100)
             {
-                double t = (now - startTime).TotalSeconds;
                 double engineFreqHz = rpm / 200.0;
-                double phase = 2 * Math.PI * engineFreqHz * t;
+                // Accumulated per step, so a change of RPM changes the rate, not the phase.
+                _vibrationPhase += 2 * Math.PI * engineFreqHz * dt;
+                double phase = _vibrationPhase;
                 double amp = profile.RpmVibrationAmplitude * profile.RpmGain;
                 velX += amp * Math.Sin(phase);
                 velY += amp * Math.Sin(phase + 2 * Math.PI / 3);

@@ -76,8 +76,8 @@ namespace DrareNex.SimHubPlugin
         {
             try
             {
-                _writer?.Flush();
-                _writer?.Dispose();
+                try { _writer?.Flush(); }
+                finally { _writer?.Dispose(); }
             }
             catch
             {
