@@ -43,6 +43,18 @@ namespace DrareNex.SimHubPlugin.Tests
         }
 
         [Fact]
+        public void Vibration_phase_advances_by_the_engine_frequency_of_each_step()
+        {
+            // 3000 rpm is 15 Hz, a quarter turn in the first step's 1/60 s; 5000 rpm is 25 Hz, two and a
+            // half turns in 0.1 s.
+            var profile = new GameProfile { RpmSimulateVibration = true, RpmVibrationAmplitude = 0.1 };
+            var mapper = new MotionMapper();
+            var start = Now.AddMinutes(-5);
+            Assert.Equal(0.1f, mapper.Map(new StatusDataBase { Rpms = 3000 }, profile, Now, start).VelocityX, 4);
+            Assert.Equal(-0.1f, mapper.Map(new StatusDataBase { Rpms = 5000 }, profile, Now.AddSeconds(0.1), start).VelocityX, 4);
+        }
+
+        [Fact]
         public void NaN_readings_become_zero()
         {
             var s = Map(new StatusDataBase

@@ -109,6 +109,18 @@ namespace DrareNex.SimHubPlugin.Tests
             }
         }
 
+        /// <summary>Hands the plug-in frames until the autosave has written the settings, and reads them.</summary>
+        private static DrareNexSettings SavedAfterFrames(PluginHost host)
+        {
+            for (int i = 0; i < 40 && !File.Exists(PluginHost.SettingsFile); i++)
+            {
+                host.Frame();
+                Thread.Sleep(50);
+            }
+            Thread.Sleep(200);
+            return JsonConvert.DeserializeObject<DrareNexSettings>(File.ReadAllText(PluginHost.SettingsFile));
+        }
+
         [Fact]
         public void A_changed_gain_is_saved_a_second_after_the_change_and_read_at_the_next_Init()
         {
@@ -120,14 +132,7 @@ namespace DrareNex.SimHubPlugin.Tests
                 Thread.Sleep(200);
                 Assert.False(File.Exists(PluginHost.SettingsFile));
 
-                for (int i = 0; i < 30 && !File.Exists(PluginHost.SettingsFile); i++)
-                {
-                    host.Frame();
-                    Thread.Sleep(50);
-                }
-                Thread.Sleep(200);
-                var saved = JsonConvert.DeserializeObject<DrareNexSettings>(File.ReadAllText(PluginHost.SettingsFile));
-                Assert.Equal(1.1, saved.Profiles["LFS"].TrajectoryGainVert, 10);
+                Assert.Equal(1.1, SavedAfterFrames(host).Profiles["LFS"].TrajectoryGainVert, 10);
 
                 host.Fire("HPitch.Dec");
             }
@@ -138,6 +143,40 @@ namespace DrareNex.SimHubPlugin.Tests
                 Assert.Equal(1.1, host.Plugin.CurrentProfile.TrajectoryGainVert, 10);
                 Assert.Equal(0.9, host.Plugin.CurrentProfile.HandlingPitchGain, 10);
             }
+        }
+
+        [Fact]
+        public void A_failed_save_is_retried_by_the_autosave_and_a_failed_final_save_is_logged()
+        {
+            var host = new PluginHost();
+            var log = new StringWriter();
+            var stdout = Console.Out;
+            try
+            {
+                // A folder in the settings file's place makes every save fail.
+                Directory.CreateDirectory(PluginHost.SettingsFile);
+                host.Frame();
+                host.Fire("TVert.Inc");
+                host.Plugin.SaveSettings();
+                for (int i = 0; i < 30; i++)
+                {
+                    host.Frame();
+                    Thread.Sleep(50);
+                }
+                Directory.Delete(PluginHost.SettingsFile);
+                Assert.Equal(1.1, SavedAfterFrames(host).Profiles["LFS"].TrajectoryGainVert, 10);
+
+                File.Delete(PluginHost.SettingsFile);
+                Directory.CreateDirectory(PluginHost.SettingsFile);
+                Console.SetOut(log);
+            }
+            finally
+            {
+                host.Dispose();
+                Console.SetOut(stdout);
+                if (Directory.Exists(PluginHost.SettingsFile)) Directory.Delete(PluginHost.SettingsFile);
+            }
+            Assert.Contains("DrareNex: final settings save failed", log.ToString());
         }
 
         [Fact]
