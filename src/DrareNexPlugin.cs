@@ -398,9 +398,6 @@ namespace DrareNex.SimHubPlugin
 			// Orientation in degrees, scaled by the per-axis handling gain.
 			double yawFactor = profile.OrientationInDegrees ? 1.0
 			                  : 57.29577951308232;
-			// The discard only reads the flag; the factor above already decides degrees versus
-			// radians.
-			_   = profile.OrientationInDegrees;
 			_lastYawUsedDeg   = _lastYawWorldRaw * yawFactor * profile.HandlingYawGain;
 			_lastPitchUsedDeg = _lastPitchRaw   * yawFactor * profile.HandlingPitchGain;
 			_lastRollUsedDeg  = _lastRollRaw    * yawFactor * profile.HandlingRollGain;
