@@ -20,10 +20,8 @@ namespace DrareNex.SimHubPlugin.Tests
                 var start = typeof(LicenseFeatureGate).GetField("_sessionStart", BindingFlags.NonPublic | BindingFlags.Instance);
                 start.SetValue(host.Plugin.Gate, DateTime.UtcNow.AddMinutes(-10.1));
                 host.Drain();
-                long sent = host.Plugin.PacketsSent;
                 host.Frame();
-                Assert.Null(host.Receive(300));
-                Assert.Equal(sent, host.Plugin.PacketsSent);
+                Assert.True(host.SendsNoMotion());
                 Assert.Equal(0, host.Property("License.DemoMinutesRemaining"));
             }
         }

@@ -81,6 +81,22 @@ namespace DrareNex.SimHubPlugin.Tests
             }
         }
 
+        /// <summary>
+        /// True when nothing but the watchdog's neutral packets (speed 0) comes in the time given:
+        /// once frames stop sending, the watchdog may start within it.
+        /// </summary>
+        public bool SendsNoMotion(int timeoutMs = 300)
+        {
+            var end = DateTime.UtcNow.AddMilliseconds(timeoutMs);
+            for (int left; (left = (int)(end - DateTime.UtcNow).TotalMilliseconds) > 0; )
+            {
+                var slots = Receive(left);
+                if (slots == null) return true;
+                if (slots[7] != 0f) return false;
+            }
+            return true;
+        }
+
         /// <summary>Throws away packets already received.</summary>
         public void Drain()
         {

@@ -55,7 +55,7 @@ namespace DrareNex.SimHubPlugin.Tests
 
                 host.Drain();
                 host.Frame("AssettoCorsaRally", running: false);
-                Assert.Null(host.Receive(300));
+                Assert.True(host.SendsNoMotion());
             }
         }
 
@@ -93,7 +93,7 @@ namespace DrareNex.SimHubPlugin.Tests
                 host.Fire("Output.Off");
                 host.Drain();
                 host.Frame();
-                Assert.Null(host.Receive(300));
+                Assert.True(host.SendsNoMotion());
                 host.Fire("Output.On");
                 host.Frame();
                 Assert.NotNull(host.Receive());
@@ -102,7 +102,7 @@ namespace DrareNex.SimHubPlugin.Tests
                 host.Fire("Output.Off");
                 host.Drain();
                 host.Frame();
-                Assert.Null(host.Receive(300));
+                Assert.True(host.SendsNoMotion());
                 host.Fire("Output.Toggle");
                 host.Frame();
                 Assert.NotNull(host.Receive());
