@@ -396,11 +396,11 @@ namespace DrareNex.SimHubPlugin
 			_lastPitchRaw = MotionMapper.Safe(raw.OrientationPitch);
 			_lastRollRaw = MotionMapper.Safe(raw.OrientationRoll);
 			// Orientation in degrees, scaled by the per-axis handling gain.
-			double yawFactor = profile.OrientationInDegrees ? 1.0
-			                  : 57.29577951308232;
-			_lastYawUsedDeg   = _lastYawWorldRaw * yawFactor * profile.HandlingYawGain;
-			_lastPitchUsedDeg = _lastPitchRaw   * yawFactor * profile.HandlingPitchGain;
-			_lastRollUsedDeg  = _lastRollRaw    * yawFactor * profile.HandlingRollGain;
+			double degreesFactor = profile.OrientationInDegrees ? 1.0
+			                      : 57.29577951308232;
+			_lastYawUsedDeg   = _lastYawWorldRaw * degreesFactor * profile.HandlingYawGain;
+			_lastPitchUsedDeg = _lastPitchRaw   * degreesFactor * profile.HandlingPitchGain;
+			_lastRollUsedDeg  = _lastRollRaw    * degreesFactor * profile.HandlingRollGain;
 			_lastSurge = MotionMapper.Safe(raw.AccelerationSurge ?? 0.0);
 			_lastSway  = MotionMapper.Safe(raw.AccelerationSway  ?? 0.0);
 			_lastHeave = MotionMapper.Safe(raw.AccelerationHeave ?? 0.0);
