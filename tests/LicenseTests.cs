@@ -21,7 +21,7 @@ namespace DrareNex.SimHubPlugin.Tests
                 start.SetValue(host.Plugin.Gate, DateTime.UtcNow.AddMinutes(-10.1));
                 host.Drain();
                 host.Frame();
-                Assert.True(host.SendsNoMotion());
+                Assert.Null(host.ReceiveMotion(300));
                 Assert.Equal(0, host.Property("License.DemoMinutesRemaining"));
             }
         }

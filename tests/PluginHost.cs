@@ -82,19 +82,18 @@ namespace DrareNex.SimHubPlugin.Tests
         }
 
         /// <summary>
-        /// True when nothing but the watchdog's neutral packets (speed 0) comes in the time given:
-        /// once frames stop sending, the watchdog may start within it.
+        /// Receives one packet with motion, passing over the watchdog's neutral ones (speed 0),
+        /// which start once frames stop; null when none comes in time.
         /// </summary>
-        public bool SendsNoMotion(int timeoutMs = 300)
+        public float[] ReceiveMotion(int timeoutMs = 2000)
         {
             var end = DateTime.UtcNow.AddMilliseconds(timeoutMs);
             for (int left; (left = (int)(end - DateTime.UtcNow).TotalMilliseconds) > 0; )
             {
                 var slots = Receive(left);
-                if (slots == null) return true;
-                if (slots[7] != 0f) return false;
+                if (slots == null || slots[7] != 0f) return slots;
             }
-            return true;
+            return null;
         }
 
         /// <summary>Throws away packets already received.</summary>

@@ -55,7 +55,7 @@ namespace DrareNex.SimHubPlugin.Tests
 
                 host.Drain();
                 host.Frame("AssettoCorsaRally", running: false);
-                Assert.True(host.SendsNoMotion());
+                Assert.Null(host.ReceiveMotion(300));
             }
         }
 
@@ -93,19 +93,19 @@ namespace DrareNex.SimHubPlugin.Tests
                 host.Fire("Output.Off");
                 host.Drain();
                 host.Frame();
-                Assert.True(host.SendsNoMotion());
+                Assert.Null(host.ReceiveMotion(300));
                 host.Fire("Output.On");
                 host.Frame();
-                Assert.NotNull(host.Receive());
+                Assert.NotNull(host.ReceiveMotion());
 
                 Assert.Equal(1, host.Plugin.ClearAllBindings());
                 host.Fire("Output.Off");
                 host.Drain();
                 host.Frame();
-                Assert.True(host.SendsNoMotion());
+                Assert.Null(host.ReceiveMotion(300));
                 host.Fire("Output.Toggle");
                 host.Frame();
-                Assert.NotNull(host.Receive());
+                Assert.NotNull(host.ReceiveMotion());
             }
         }
 
